@@ -40,4 +40,16 @@ public sealed class HostTests
         Assert.Contains("# Acceptable values: Game, English, Russian", config);
         Assert.Contains("Language = Game", config);
     }
+
+    [Fact]
+    public void TerminalPromptsAtTheRearAndLeavesTheTokenToTheFront()
+    {
+        Run("solo alice owns=hat_top");
+
+        Assert.Equal("alice prompt: Press <u><b>E</b></u> to leave a cosmetic gift", Line(Run("alice walk rear", "alice show"), "alice prompt:"));
+        Assert.Equal("alice prompt: none", Line(Run("alice walk front", "alice show"), "alice prompt:"));
+        Assert.Contains("alice log: Cosmetic shop machine: LockedReward for alice, reward scarf_red, token shown", Run("alice press", "wait 0.1"));
+        Assert.StartsWith("alice machine: Idle", Line(Run("wait 2", "alice show"), "alice machine:"));
+        Assert.DoesNotContain("LockedReward", Run("alice walk rear", "alice press", "wait 2"));
+    }
 }
