@@ -234,11 +234,11 @@ internal sealed class GiftExchange : MonoBehaviourPunCallbacks, IOnEventCallback
         switch (request)
         {
             // Offers come only from the rear side and claims only from the front. A withdrawal is
-            // refused from the front.
+            // accepted from either side.
             case Request.Offer when !slot.HasGift && SenderSide(sender, out PlayerAvatar? player) == GiftTerminal.Side.Rear && CosmeticInventory.IsGiftable(CosmeticInventory.Find(value)):
                 Publish(new Slot(slot.Session, slot.View, id, value, sender, PlayerName(sender, player)));
                 break;
-            case Request.Withdraw when slot.HasGift && slot.Id == id && slot.Donor == sender && slot.Recipient == 0 && SenderSide(sender, out _) != GiftTerminal.Side.Front:
+            case Request.Withdraw when slot.HasGift && slot.Id == id && slot.Donor == sender && slot.Recipient == 0:
                 Publish(slot.Empty());
                 break;
             case Request.Claim when slot.HasGift && slot.Id == id && slot.Donor != sender && slot.Recipient == 0 && ActorPresent(slot.Donor) && SenderSide(sender, out _) == GiftTerminal.Side.Front && Publish(slot.WithRecipient(sender)):

@@ -140,11 +140,11 @@ public sealed class PlayerGame
         }
         REPOButton[] buttons = Descendants(page.scrollView).Select(child => child.GetComponent<REPOButton>()).Where(button => button).ToArray();
         REPOButton? tile = buttons.FirstOrDefault(button => id != null && button.gameObject.name.EndsWith(" " + id));
+        output(action == "cancel" || tile ? $"{name} did {action} {id}".TrimEnd() : $"{name} sees no tile {id}");
         if (action == "hover")
             foreach (REPOButton button in buttons) button.menuButton.Hover(button == tile);
         else if (action == "cancel") buttons[0].onClick();
         else tile?.onClick();
-        output(action == "cancel" || tile ? $"{name} did {action} {id}".TrimEnd() : $"{name} sees no tile {id}");
     }
 
     private void Show()
