@@ -1,5 +1,9 @@
+using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Runtime.Loader;
 using System.Text.RegularExpressions;
 using Host;
 using Xunit;
@@ -93,5 +97,93 @@ public sealed class HostTests
         string shown = Run("wait 0.1", "alice show");
         Assert.Contains($"alice prompt: {status}", shown);
         Assert.Contains("alice picker: closed", shown);
+    }
+
+    private void Offer(string donor, string id) => Run($"{donor} walk rear", $"{donor} press", $"{donor} pick {id}", "wait 0.2");
+
+    [Fact]
+    public void ClaimedGiftMovesBetweenTheSavesAndEveryMachinePresentsIt()
+    {
+        string joined = Run("join alice owns=hat_top,scarf_red wears=scarf_red", "join bob owns=hat_top", "join carol");
+        Offer("alice", "scarf_red");
+        Assert.Equal("bob prompt: Press <u><b>E</b></u> to claim a cosmetic from alice", Line(Run("bob walk front", "bob show"), "bob prompt:"));
+
+        string claimed = Run("bob press", "wait 1.9", "alice show", "bob show", "carol show");
+        foreach (string name in new[] { "alice", "bob", "carol" })
+        {
+            Assert.Contains($"{name} log: Cosmetic shop machine: LockedReward for bob, reward scarf_red, token hidden", claimed);
+            Assert.StartsWith($"{name} machine: Idle", Line(claimed, $"{name} machine:"));
+            Assert.Equal($"{name} frame: hidden", Line(claimed, $"{name} frame:"));
+        }
+        Assert.Equal("alice prompt: Cosmetic gift delivered", Line(claimed, "alice prompt:"));
+        Assert.Equal("bob prompt: Received a cosmetic from alice", Line(claimed, "bob prompt:"));
+        Assert.Equal("alice owns: hat_top", Line(claimed, "alice owns:"));
+        Assert.Equal("alice wears: ", Line(claimed, "alice wears:"));
+        Assert.Equal("bob owns: hat_top, scarf_red", Line(claimed, "bob owns:"));
+        Assert.DoesNotContain("[Error", claimed);
+        object[] room = (object[])AppDomain.CurrentDomain.GetData("Photon.Room." + Regex.Match(joined, @"joined room (\S+)").Groups[1].Value)!;
+        Assert.DoesNotContain(((Dictionary<object, object?>)room[1]).Keys, key => key.ToString()!.StartsWith("BriroLin.2.transfer."));
+    }
+
+    [Fact]
+    public void AGiftIsNotClaimedFromTheRearOrByAnOwner()
+    {
+        Run("join alice owns=scarf_red", "join bob owns=scarf_red");
+        Offer("alice", "scarf_red");
+
+        Assert.Equal("bob prompt: There is already a gift in the machine", Line(Run("bob walk rear", "bob show"), "bob prompt:"));
+        Assert.Equal("bob prompt: You already own the gift from alice", Line(Run("bob walk front", "bob show"), "bob prompt:"));
+        Assert.Equal("alice frame: scarf_red, icon baked:RedScarf", Line(Run("bob press", "wait 1", "alice show"), "alice frame:"));
+    }
+
+    [Fact]
+    public void ANoVoteReopensTheSlotWithTheGiftInIt()
+    {
+        string joined = Run("join alice owns=scarf_red", "join bob");
+        Offer("alice", "scarf_red");
+        Run("bob walk front", "bob press");
+        // Bob's save stops being writable once the claim is on its way, so bob votes no.
+        string folder = Regex.Match(joined, @"bob joined room \S+ from (\S+)").Groups[1].Value;
+        Type meta = AssemblyLoadContext.All.Single(context => context.Name == folder).Assemblies.Single(assembly => assembly.GetName().Name == "Game").GetType("MetaManager")!;
+        meta.GetField("saveAllowed", BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(meta.GetField("instance")!.GetValue(null), false);
+
+        string shown = Run("wait 1", "alice show", "bob show");
+        Assert.DoesNotContain("LockedReward", shown);
+        Assert.Equal("alice owns: scarf_red", Line(shown, "alice owns:"));
+        Assert.Equal("bob prompt: Press <u><b>E</b></u> to claim a cosmetic from alice", Line(shown, "bob prompt:"));
+        Assert.Equal("bob frame: scarf_red, icon baked:RedScarf", Line(shown, "bob frame:"));
+    }
+
+    [Fact]
+    public void WhenTheDonorLeavesTheGiftIsDropped()
+    {
+        Run("join alice", "join bob owns=scarf_red");
+        Offer("bob", "scarf_red");
+
+        Assert.Equal("alice frame: hidden", Line(Run("bob leave", "wait 0.2", "alice show"), "alice frame:"));
+    }
+
+    [Fact]
+    public void WhenTheRecipientLeavesMidAttemptTheGiftStays()
+    {
+        Run("join alice owns=scarf_red", "join bob");
+        Offer("alice", "scarf_red");
+        Assert.Equal("alice prompt: Transferring the cosmetic…", Line(Run("bob walk front", "bob press", "wait 0.03", "alice show"), "alice prompt:"));
+
+        string shown = Run("bob leave", "wait 1", "alice show");
+        Assert.Equal("alice prompt: Press <u><b>E</b></u> to cancel the gift", Line(shown, "alice prompt:"));
+        Assert.Equal("alice owns: scarf_red", Line(shown, "alice owns:"));
+    }
+
+    [Fact]
+    public void WhenTheMasterLeavesTheNextKeepsTheSlotAndAClaimCompletes()
+    {
+        Run("join alice", "join bob owns=scarf_red", "join carol");
+        Offer("bob", "scarf_red");
+
+        string shown = Run("alice leave", "wait 0.2", "carol walk front", "carol press", "wait 1", "bob show", "carol show");
+        Assert.Contains("carol log: Cosmetic shop machine: LockedReward for carol, reward scarf_red, token hidden", shown);
+        Assert.Equal("bob owns: ", Line(shown, "bob owns:"));
+        Assert.Equal("carol owns: scarf_red", Line(shown, "carol owns:"));
     }
 }
