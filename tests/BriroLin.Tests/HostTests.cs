@@ -35,7 +35,7 @@ public sealed class HostTests
     [Fact]
     public void StartingAGameLoadsThePluginAndWritesItsLanguageSetting()
     {
-        string printed = Run("solo alice");
+        string printed = Run("solo alice language=Klingon");
 
         Assert.Contains("alice log: [Info:BepInEx] Loading [BriroLin 1.0.0]", printed);
         Assert.DoesNotContain("[Error", printed);
@@ -185,5 +185,14 @@ public sealed class HostTests
         Assert.Contains("carol log: Cosmetic shop machine: LockedReward for carol, reward scarf_red, token hidden", shown);
         Assert.Equal("bob owns: ", Line(shown, "bob owns:"));
         Assert.Equal("carol owns: scarf_red", Line(shown, "carol owns:"));
+    }
+
+    [Theory]
+    [InlineData("locale=ru", "Нажмите <u><b>E</b></u>, чтобы подарить скин")]
+    [InlineData("locale=ru language=English", "Press <u><b>E</b></u> to leave a cosmetic gift")]
+    [InlineData("locale=en language=Russian", "Нажмите <u><b>E</b></u>, чтобы подарить скин")]
+    public void TextsFollowTheLanguageSettingElseTheGamesLocale(string options, string prompt)
+    {
+        Assert.Equal("ivan prompt: " + prompt, Line(Run($"solo ivan owns=hat_top {options}", "ivan walk rear", "ivan show"), "ivan prompt:"));
     }
 }
