@@ -132,13 +132,13 @@ public sealed class PlayerGame
 
     private void Picker(string action, string? id)
     {
-        REPOPopupPage page = MenuManager.instance.currentMenuPage ? MenuManager.instance.currentMenuPage!.GetComponent<REPOPopupPage>() : null!;
+        REPOPopupPage? page = OpenPage;
         if (!page)
         {
             output($"{name} has no picker open");
             return;
         }
-        REPOButton[] buttons = Descendants(page.scrollView).Select(child => child.GetComponent<REPOButton>()).Where(button => button).ToArray();
+        REPOButton[] buttons = Descendants(page!.scrollView).Select(child => child.GetComponent<REPOButton>()).Where(button => button).ToArray();
         REPOButton? tile = buttons.FirstOrDefault(button => id != null && button.gameObject.name.EndsWith(" " + id));
         output(action == "cancel" || tile ? $"{name} did {action} {id}".TrimEnd() : $"{name} sees no tile {id}");
         if (action == "hover")
@@ -151,10 +151,9 @@ public sealed class PlayerGame
     {
         ItemInfoUI info = ItemInfoUI.instance;
         output($"{name} prompt: {(info.shownText.Length > 0 ? info.shownText : "none")}");
-        MenuPage? open = MenuManager.instance.currentMenuPage;
-        REPOPopupPage? page = open ? open!.GetComponent<REPOPopupPage>() : null;
+        REPOPopupPage? page = OpenPage;
         output($"{name} picker: " + (page ? string.Join(" | ", Picker(page!)) : "closed"));
-        Transform? frame = Enumerable.Range(0, machine.transform.childCount).Select(machine.transform.GetChild).FirstOrDefault(child => child.GetComponent<Canvas>());
+        Transform? frame = Children(machine.transform).FirstOrDefault(child => child.GetComponent<Canvas>());
         string icon = frame && frame!.gameObject.activeInHierarchy ? Icon(frame) : "";
         CosmeticAsset? gift = MetaManager.instance.cosmeticAssets.Find(asset => icon.EndsWith(":" + asset.name));
         output($"{name} frame: " + (icon.Length > 0 ? $"{gift?.assetId ?? "?"}, icon {icon}" : "hidden"));
@@ -168,13 +167,10 @@ public sealed class PlayerGame
     private static IEnumerable<string> Picker(REPOPopupPage page)
     {
         yield return page.gameObject.name;
-        for (int index = 0; index < page.scrollView.childCount; index++)
-        {
-            Transform element = page.scrollView.GetChild(index);
+        foreach (Transform element in Children(page.scrollView))
             yield return element.GetComponent<REPOElement>()
                 ? element.gameObject.name
-                : "[" + string.Join(", ", Enumerable.Range(0, element.childCount).Select(element.GetChild).Select(tile => $"{tile.gameObject.name} {Icon(tile)}")) + "]";
-        }
+                : "[" + string.Join(", ", Children(element).Select(tile => $"{tile.gameObject.name} {Icon(tile)}")) + "]";
         yield return "preview wears " + Ids(page.GetComponentInChildren<PlayerCosmetics>().worn);
     }
 
@@ -182,6 +178,9 @@ public sealed class PlayerGame
     private static string Icon(Transform element) => Descendants(element).Select(child => child.GetComponent<Image>())
         .FirstOrDefault(image => image && image.enabled && image.sprite)?.sprite!.name ?? "(no icon)";
 
-    private static IEnumerable<Transform> Descendants(Transform parent) => Enumerable.Range(0, parent.childCount)
-        .Select(parent.GetChild).SelectMany(child => Descendants(child).Prepend(child));
+    private static REPOPopupPage? OpenPage => MenuManager.instance.currentMenuPage ? MenuManager.instance.currentMenuPage!.GetComponent<REPOPopupPage>() : null;
+
+    private static IEnumerable<Transform> Children(Transform parent) => Enumerable.Range(0, parent.childCount).Select(parent.GetChild);
+
+    private static IEnumerable<Transform> Descendants(Transform parent) => Children(parent).SelectMany(child => Descendants(child).Prepend(child));
 }
