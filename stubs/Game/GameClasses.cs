@@ -292,7 +292,7 @@ public sealed class CosmeticShopMachine : MonoBehaviour
             stateTimer = 0f;
             RewardSet();
             animator.TokenDrop();
-            Debug.Log($"Cosmetic shop machine: LockedReward for {(interactingPlayer ? interactingPlayer!.gameObject.name : "nobody")}, reward {Reward()}, token {(animator.tokenShown ? "shown" : "hidden")}");
+            Debug.Log("Cosmetic shop machine: LockedReward " + Interaction("for "));
         }
         stateTimer += Time.deltaTime;
         if (stateTimer < RewardTime) return;
@@ -301,7 +301,10 @@ public sealed class CosmeticShopMachine : MonoBehaviour
         Debug.Log("Cosmetic shop machine: Idle");
     }
 
-    internal string Reward() => interactingReward >= 0 ? MetaManager.instance.cosmeticAssets[interactingReward].assetId : "none";
+    /// <summary>Who the last interaction was for, its reward and whether the token dropped in.</summary>
+    internal string Interaction(string playerLabel) => playerLabel + (interactingPlayer ? interactingPlayer!.gameObject.name : "nobody")
+        + ", reward " + (interactingReward >= 0 ? MetaManager.instance.cosmeticAssets[interactingReward].assetId : "none")
+        + ", token " + (animator.tokenShown ? "shown" : "hidden");
 
     /// <summary>The machine's own reward: the first installed cosmetic this game's save has not unlocked.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]

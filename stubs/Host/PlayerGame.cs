@@ -157,8 +157,7 @@ public sealed class PlayerGame
         string icon = frame && frame!.gameObject.activeInHierarchy ? Icon(frame) : "";
         CosmeticAsset? gift = MetaManager.instance.cosmeticAssets.Find(asset => icon.EndsWith(":" + asset.name));
         output($"{name} frame: " + (icon.Length > 0 ? $"{gift?.assetId ?? "?"}, icon {icon}" : "hidden"));
-        CosmeticShopMachineAnimator animator = machine.animator;
-        output($"{name} machine: {machine.stateCurrent}, player {(machine.interactingPlayer ? machine.interactingPlayer!.gameObject.name : "nobody")}, reward {machine.Reward()}, token {(animator.tokenShown ? "shown" : "hidden")}");
+        output($"{name} machine: {machine.stateCurrent}, {machine.Interaction("player ")}");
         output($"{name} owns: {Ids(MetaManager.instance.cosmeticUnlocks)}");
         output($"{name} wears: {Ids(MetaManager.instance.cosmeticEquipped)}");
     }
