@@ -61,14 +61,14 @@ internal sealed class GiftPicker : MonoBehaviour
         float gridWidth = tileSize * Columns + 2f * Gap;
 
         // Added first so Cancel stays at the top of the scroll list.
-        page.AddElementToScrollView(_ => MenuAPI.CreateREPOButton(ModLanguage.Text("Cancel", "Отмена"), cancel, _).rectTransform, 0f, 0f);
+        page.AddElementToScrollView(parent => MenuAPI.CreateREPOButton(ModLanguage.Text("Cancel", "Отмена"), cancel, parent).rectTransform, 0f, 0f);
         // Groups follow BodyPart declaration order, so Other is always last.
         foreach (IGrouping<BodyPart, CosmeticAsset> part in assets.GroupBy(PartOf).OrderBy(group => group.Key))
         {
             string label = PartName(part.Key);
-            page.AddElementToScrollView(_ =>
+            page.AddElementToScrollView(parent =>
             {
-                REPOLabel text = MenuAPI.CreateREPOLabel(label, _);
+                REPOLabel text = MenuAPI.CreateREPOLabel(label, parent);
                 text.rectTransform.sizeDelta = new Vector2(gridWidth, 23f);
                 return text.rectTransform;
             }, 5f, 0f);
@@ -133,14 +133,14 @@ internal sealed class GiftPicker : MonoBehaviour
 
     private void AddRow(ArraySegment<CosmeticAsset> assets, Action<CosmeticAsset> select, float tileSize, float gridWidth)
     {
-        page.AddElementToScrollView(_ =>
+        page.AddElementToScrollView(parent =>
         {
             RectTransform panel = new GameObject("Cosmetic tiles", typeof(RectTransform)).GetComponent<RectTransform>();
-            panel.SetParent(_, false);
+            panel.SetParent(parent, false);
             panel.sizeDelta = new Vector2(gridWidth, tileSize);
             RectTransform mask = page.maskRectTransform;
             // Centres the row on the mask, whatever x position the scroll element's parent has.
-            float localCenter = _.InverseTransformPoint(mask.TransformPoint(mask.rect.center)).x;
+            float localCenter = parent.InverseTransformPoint(mask.TransformPoint(mask.rect.center)).x;
             panel.localPosition = new Vector3(localCenter, 0f);
 
             for (int index = 0; index < assets.Count; index++)
