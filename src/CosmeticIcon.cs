@@ -87,7 +87,7 @@ internal sealed class CosmeticIcon : MonoBehaviour
                 {
                     resolved = await handle.Value.Task;
                 }
-                catch (Exception exception)
+                catch (Exception)
                 {
                     // A failed addressable load is released here and falls through to icon
                     // generation instead of aborting.
