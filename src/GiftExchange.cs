@@ -261,10 +261,10 @@ internal sealed class GiftExchange : MonoBehaviourPunCallbacks, IOnEventCallback
         // The donor votes yes only while it still owns the asset, and the recipient only while it
         // does not. Each votes yes only for the offer or claim it made itself, so a stale or
         // foreign slot always draws a no vote.
-        bool owned = (donor ? localOffer : localClaim) == slot.Id && CosmeticInventory.CanSave && CosmeticInventory.IsGiftable(asset) && CosmeticInventory.Owned(asset) == donor;
+        bool agrees = (donor ? localOffer : localClaim) == slot.Id && CosmeticInventory.CanSave && CosmeticInventory.IsGiftable(asset) && CosmeticInventory.Owned(asset) == donor;
         // No gift content is sent: only this attempt's two-way state vote.
-        if (owned) prepared[slot.Attempt] = slot;
-        Send(Request.Vote, slot.Session, slot.Id, (owned ? "+" : "-") + slot.Attempt);
+        if (agrees) prepared[slot.Attempt] = slot;
+        Send(Request.Vote, slot.Session, slot.Id, (agrees ? "+" : "-") + slot.Attempt);
     }
 
     private void RecordVote(Slot slot, int sender, string value)
